@@ -31,6 +31,16 @@ namespace AldeVik.Internals
         }
 
         /// <summary>
+        /// Create new set of PE headers from a stream over the PE file
+        /// </summary>
+        public static PeHeaders FromStream(Stream stream)
+        {
+            PeHeaders headers = new PeHeaders();
+            headers.Load(stream);
+            return headers;
+        }
+
+        /// <summary>
         /// Loads headers from stream
         /// </summary>
         private void Load(Stream stream)

@@ -246,13 +246,16 @@ namespace SyraRex
                             }
                             if (arg.GetType().IsSerializable)
                             {
+                                long start = ms.Position;
                                 try
                                 {
                                     formatter.Serialize(ms, arg);
                                 }
                                 catch (Exception)
                                 {
-                                    // Ignore individual serialization exceptions.
+                                    // Drop what was written of it and serialize its typename, so every argument keeps its place.
+                                    ms.SetLength(start);
+                                    formatter.Serialize(ms, arg.GetType().Name);
                                 }
                             }
                             else

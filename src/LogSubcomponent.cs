@@ -23,7 +23,7 @@ namespace SyraRex
         public LogSubcomponent(LogComponent component, int flag, [CallerMemberName]string name = "")
         {
             m_component = component;
-            m_flag = 1 << flag;
+            m_flag = 1L << flag;
             m_name = string.IsNullOrWhiteSpace(name) ? flag.ToString() : name;
         }
     }

@@ -87,6 +87,14 @@ namespace Tests
                 Assert.True(Logging.IsSoldaTorInformationEnabled(TestLog.Sub));
                 Assert.False(Logging.IsSoldaTorVerboseEnabled(TestLog.Sub));
             }
+            var high = new LogSubcomponent(TestLog.Component, 40, "High");
+            using (var listener = new TestListener(EventLevel.Verbose, (EventKeywords)(1L << 40)))
+            {
+                Logging.SoldaTorWarning(high, "high flag");
+
+                var written = Assert.Single(listener.Named("$4"));
+                Assert.Equal((EventKeywords)(1L << 40), written.Keywords);
+            }
         }
 
         [Fact]

@@ -53,7 +53,7 @@ namespace AldeVik.Internals
             fileHeader = FromBinaryReader<IMAGE_FILE_HEADER>(reader);
             ushort magic = reader.ReadUInt16();
             _is32bit = magic != IMAGE_NT_OPTIONAL_HDR64_MAGIC;
-            byte[] lookahead = new byte[] { (byte)(magic >> 8), (byte)magic };
+            byte[] lookahead = new byte[] { (byte)magic, (byte)(magic >> 8) };
             if (_is32bit)
             {
                 optionalHeader32 = FromBinaryReader<IMAGE_OPTIONAL_HEADER32>(reader, lookahead);
@@ -112,7 +112,7 @@ namespace AldeVik.Internals
 
             if (lookahead != null)
             {
-                Array.Copy(lookahead, buffer, 0);
+                Array.Copy(lookahead, buffer, lookahead.Length);
                 offset = lookahead.Length;
             }
 

@@ -127,7 +127,7 @@ namespace SyraRex
                     StackFrame stack = FindReleventFrame();
                     if (stack != null)
                     {
-                        methodBase = (MethodBase)stack.GetMethod();
+                        methodBase = stack.GetMethod();
                         if (lineNum == 0)
                         {
                             lineNum = (uint)stack.GetFileLineNumber();
@@ -225,7 +225,7 @@ namespace SyraRex
                     {
                         fileName = stack.GetFileName();
                         lineNum = stack.GetFileLineNumber();
-                        methodBase = (MethodBase)stack.GetMethod();
+                        methodBase = stack.GetMethod();
                     }
 
                     using (MemoryStream ms = new MemoryStream())

@@ -216,14 +216,12 @@ namespace SyraRex
             {
                 if (IsEnabled(level, keywords))
                 {
-                    string fileName = string.Empty;
                     int lineNum = 0;
                     MethodBase methodBase = null;
                     StackFrame stack = FindReleventFrame();
 
                     if (stack != null)
                     {
-                        fileName = stack.GetFileName();
                         lineNum = stack.GetFileLineNumber();
                         methodBase = stack.GetMethod();
                     }
@@ -305,13 +303,11 @@ namespace SyraRex
             {
                 if (IsEnabled(level, keywords))
                 {
-                    string fileName = string.Empty;
                     uint lineNum = sourceLineNumber;
                     MethodBase methodBase = null;
                     StackFrame stack = FindReleventFrame();
                     if (stack != null)
                     {
-                        fileName = stack.GetFileName();
                         if (lineNum == 0)
                         {
                             lineNum = (uint)stack.GetFileLineNumber();
